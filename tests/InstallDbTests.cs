@@ -11,8 +11,9 @@ using Xunit;
 
 namespace ObsaZa.DBInstall.Tests
 {
-    // Starts the SQL Server stand-in on a free loopback port in a fresh working folder, and runs
-    // the tests from stubs/ so that Install finds the aspnet_regiis stand-in.
+    // Starts the SQL Server stand-in on a free loopback port in a fresh working folder that also
+    // holds the tests' sites and is removed at the end, and runs the tests from stubs/ so that
+    // Install finds the aspnet_regiis stand-in.
     public class StandIns : IDisposable
     {
         public readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
@@ -42,6 +43,7 @@ namespace ObsaZa.DBInstall.Tests
         public void Dispose()
         {
             sqlServer.Kill();
+            Directory.Delete(Data, true);
         }
     }
 
@@ -49,11 +51,12 @@ namespace ObsaZa.DBInstall.Tests
     {
         private readonly StandIns standIns;
         // The parent folder's quote must be doubled in the RESTORE statements.
-        private readonly string site = Path.Combine(Path.GetTempPath(), "o'za", Guid.NewGuid().ToString("N"));
+        private readonly string site;
 
         public InstallDbTests(StandIns standIns)
         {
             this.standIns = standIns;
+            site = Path.Combine(standIns.Data, "o'za", Guid.NewGuid().ToString("N"));
             string source = Path.Combine(standIns.Stubs, "site");
             Directory.CreateDirectory(Path.Combine(site, "DataBase"));
             foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
