@@ -2,8 +2,7 @@ using System.Collections;
 using System.Configuration.Install;
 using ObsaZa.DBInstall;
 
-// Does the setup host's part: hands each /name=value argument to InstallDb under name and runs
-// Install. A failed install ends the process with its exception.
+// The setup host's part: see the README's Start.
 static class Setup
 {
     static void Main(string[] args)

@@ -119,7 +119,6 @@ static class SqlServer
             }
             Directory.CreateDirectory("Data");
             File.Copy(path, Path.Combine("Data", name + ".mdf"), true);
-            Console.WriteLine("restored " + name + " from " + path);
             Done(w, 0);
         }
     }
