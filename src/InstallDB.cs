@@ -39,7 +39,7 @@ namespace ObsaZa.DBInstall
                 // of the RESTORE statements.
                 string targetDir = (Context.Parameters["targetdir"] ?? "").Replace("'", "''");
 
-                string connStr = string.Format("data source={0};user id={1};password={2};persist security info=false;packet size=4096", dbserver, user, pwd);
+                string connStr = new SqlConnectionStringBuilder { DataSource = dbserver, UserID = user, Password = pwd, PacketSize = 4096 }.ConnectionString;
 
                 // The backup path is resolved on the SQL Server machine, and targetdir must end
                 // with a separator because "DataBase\\" is appended directly. REPLACE overwrites
@@ -50,13 +50,13 @@ namespace ObsaZa.DBInstall
                 // session is using it.
                 this.ExecuteSql(connStr, "master", sql);
 
-                connStr = string.Format("data source={0};user id={1};password={2};persist security info=false;packet size=4096", dbserver, user, pwd);
+                connStr = new SqlConnectionStringBuilder { DataSource = dbserver, UserID = user, Password = pwd, PacketSize = 4096 }.ConnectionString;
 
                 sql = "RESTORE DATABASE [" + dbname2 + "] FROM  DISK = N'" + targetDir + "DataBase\\IxsatiaOA' WITH  FILE = 1,  NOUNLOAD,  REPLACE,  STATS = 10";
 
                 this.ExecuteSql(connStr, "master", sql);
 
-                connStr = string.Format("data source={0};user id={1};password={2};persist security info=false;packet size=4096", dbserver, user, pwd);
+                connStr = new SqlConnectionStringBuilder { DataSource = dbserver, UserID = user, Password = pwd, PacketSize = 4096 }.ConnectionString;
 
                 sql = "RESTORE DATABASE [" + dbname3 + "] FROM  DISK = N'" + targetDir + "DataBase\\ObsaZa' WITH  FILE = 1,  NOUNLOAD,  REPLACE,  STATS = 10";
 
@@ -114,6 +114,7 @@ namespace ObsaZa.DBInstall
             }
             XmlDocument web = new XmlDocument();
             web.Load(f.FullName);
+            string login = new System.Data.Common.DbConnectionStringBuilder { { "Uid", user }, { "Pwd", pwd } }.ConnectionString;
 
             // Every add element must have a name attribute. Names not matched below keep their
             // existing values.
@@ -123,27 +124,27 @@ namespace ObsaZa.DBInstall
                 {
                     if (cs.Attributes.GetNamedItem("name").Value == "LocalSqlServer")
                     {
-                        cs.Attributes.GetNamedItem("connectionString").Value = string.Format("Server={0};Database={1};Uid={2};Pwd={3};", dbserver, dbname1, user, pwd);
+                        cs.Attributes.GetNamedItem("connectionString").Value = string.Format("Server={0};Database={1};{2};", dbserver, dbname1, login);
                     }
 
                     if (cs.Attributes.GetNamedItem("name").Value == "OASQLConnString1")
                     {
-                        cs.Attributes.GetNamedItem("connectionString").Value = string.Format("Server={0};Database={1};Uid={2};Pwd={3};", dbserver, dbname2, user, pwd);
+                        cs.Attributes.GetNamedItem("connectionString").Value = string.Format("Server={0};Database={1};{2};", dbserver, dbname2, login);
                     }
 
                     if (cs.Attributes.GetNamedItem("name").Value == "OASQLConnString3")
                     {
-                        cs.Attributes.GetNamedItem("connectionString").Value = string.Format("Server={0};Database={1};Uid={2};Pwd={3};", dbserver, dbname2, user, pwd);
+                        cs.Attributes.GetNamedItem("connectionString").Value = string.Format("Server={0};Database={1};{2};", dbserver, dbname2, login);
                     }
 
                     if (cs.Attributes.GetNamedItem("name").Value == "SQLConnString1")
                     {
-                        cs.Attributes.GetNamedItem("connectionString").Value = string.Format("Server={0};Database={1};Uid={2};Pwd={3};", dbserver, dbname3, user, pwd);
+                        cs.Attributes.GetNamedItem("connectionString").Value = string.Format("Server={0};Database={1};{2};", dbserver, dbname3, login);
                     }
 
                     if (cs.Attributes.GetNamedItem("name").Value == "SQLConnString3")
                     {
-                        cs.Attributes.GetNamedItem("connectionString").Value = string.Format("Server={0};Database={1};Uid={2};Pwd={3};", dbserver, dbname3, user, pwd);
+                        cs.Attributes.GetNamedItem("connectionString").Value = string.Format("Server={0};Database={1};{2};", dbserver, dbname3, login);
                     }
                 }
             }

@@ -29,7 +29,7 @@ namespace ObsaZa.DBInstall.Tests
             free.Stop();
             Directory.CreateDirectory(Data);
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe");
-            sqlServer = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port + " installer s3cret")
+            sqlServer = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port + " installer s3;cr=t")
             {
                 WorkingDirectory = Data,
                 UseShellExecute = false,
@@ -71,7 +71,7 @@ namespace ObsaZa.DBInstall.Tests
             installer.Context = new InstallContext();
             installer.Context.Parameters["server"] = standIns.Server;
             installer.Context.Parameters["user"] = "installer";
-            installer.Context.Parameters["pwd"] = "s3cret";
+            installer.Context.Parameters["pwd"] = "s3;cr=t";
             installer.Context.Parameters["targetdir"] = site + "/";
             installer.Install(new Hashtable());
         }
@@ -98,7 +98,7 @@ namespace ObsaZa.DBInstall.Tests
                 "SQLConnString1", "ObsaZa", "SQLConnString3", "ObsaZa" };
             for (int i = 0; i < expected.Length; i += 2)
             {
-                Assert.Equal("Server=" + standIns.Server + ";Database=" + expected[i + 1] + ";Uid=installer;Pwd=s3cret;",
+                Assert.Equal("Server=" + standIns.Server + ";Database=" + expected[i + 1] + ";Uid=installer;Pwd=\"s3;cr=t\";",
                     web.SelectSingleNode("//add[@name='" + expected[i] + "']/@connectionString").Value);
             }
             Assert.Equal("Server=reports;Database=Reports;Integrated Security=true;", web.SelectSingleNode("//add[@name='ReportServer']/@connectionString").Value);
