@@ -73,10 +73,11 @@ namespace ObsaZa.DBInstall
 
                 pro.StartInfo.FileName = exeDir;
                 // The last folder name of targetdir is used as the virtual directory under site 1.
-                pro.StartInfo.Arguments = "-s W3SVC/1/ROOT/" + path;
+                pro.StartInfo.Arguments = "-s \"W3SVC/1/ROOT/" + path + "\"";
                 pro.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 pro.Start();
                 pro.WaitForExit();
+                if (pro.ExitCode != 0) throw new InstallException(exeDir + " " + pro.StartInfo.Arguments);
 
                 // Runs only after all three restores succeed, so a failed restore leaves
                 // web.config unchanged.

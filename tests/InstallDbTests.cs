@@ -50,13 +50,13 @@ namespace ObsaZa.DBInstall.Tests
     public class InstallDbTests : IClassFixture<StandIns>
     {
         private readonly StandIns standIns;
-        // The parent folder's quote must be doubled in the RESTORE statements.
+        // The parent's quote must be doubled in RESTORE, the name's space quoted.
         private readonly string site;
 
         public InstallDbTests(StandIns standIns)
         {
             this.standIns = standIns;
-            site = Path.Combine(standIns.Data, "o'za", Guid.NewGuid().ToString("N"));
+            site = Path.Combine(standIns.Data, "o'za", "a " + Guid.NewGuid().ToString("N"));
             string source = Path.Combine(standIns.Stubs, "site");
             Directory.CreateDirectory(Path.Combine(site, "DataBase"));
             foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
