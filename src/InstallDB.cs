@@ -68,16 +68,16 @@ namespace ObsaZa.DBInstall
                 string path = dr.Name;
                 // The Windows folder comes from stripping SYSTEM32 off the system path, e.g.
                 // C:\WINDOWS\SYSTEM32 becomes C:\WINDOWS\ before the framework path is appended.
-                string exeDir = Environment.GetFolderPath(Environment.SpecialFolder.System).ToUpper().Replace("SYSTEM32", "") + "Microsoft.NET\\Framework\\v2.0.50727\\aspnet_regiis.exe";
+                string exePath = Environment.GetFolderPath(Environment.SpecialFolder.System).ToUpper().Replace("SYSTEM32", "") + "Microsoft.NET\\Framework\\v2.0.50727\\aspnet_regiis.exe";
                 Process pro = new Process();
 
-                pro.StartInfo.FileName = exeDir;
+                pro.StartInfo.FileName = exePath;
                 // The last folder name of targetdir is used as the virtual directory under site 1.
                 pro.StartInfo.Arguments = "-s \"W3SVC/1/ROOT/" + path + "\"";
                 pro.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 pro.Start();
                 pro.WaitForExit();
-                if (pro.ExitCode != 0) throw new InstallException(exeDir + " " + pro.StartInfo.Arguments);
+                if (pro.ExitCode != 0) throw new InstallException(exePath + " " + pro.StartInfo.Arguments);
 
                 // Runs only after all three restores succeed, so a failed restore leaves
                 // web.config unchanged.
